@@ -16,18 +16,25 @@ for dll in user32 kernel32 shcore dwmapi; do
 done
 rm -rf "$out/ShallowSeaWallpaper" && cp -r 001_Control/ShallowSeaWallpaper "$out/ShallowSeaWallpaper"
 
+# Stand-in Lively Wallpaper (stubs/lively): native launcher, Mono command line, settings service.
+lively="$out/stubs/Lively Wallpaper"
+dotnet build stubs/lively/LivelyStandIn.csproj -c Release -o "$lively" $quiet
+dotnet build stubs/lively/SettingsService/Lively.Grpc.Common/Lively.Grpc.Common.csproj -c Release -o "$lively" $quiet
+gcc -O2 -o "$lively/Lively.exe" stubs/lively/Lively.c && cp "$lively/Lively.exe" "$lively/LivelyHost"
+
 [ "${1:-}" = "test" ] || exit 0
 
 dotnet build tests/ShallowSea.Tests/ShallowSea.Tests.csproj -c Release -o "$out/tests" $quiet
-cp "$panel"/lib*.so "$out/tests/"
+cp "$panel"/lib*.so "$panel"/LivelyInputRuntime.* "$out/tests/"
 runner=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console" -path '*net472/xunit.console.exe' | sort | tail -n 1)
 scratch=$(mktemp -d)
 trap 'rm -rf "$scratch"' EXIT
-mkdir -p "$scratch/home" "$scratch/data" "$scratch/config"
+mkdir -p "$scratch/home" "$scratch/data" "$scratch/config" "$scratch/dotnet"
+ln -s "$(readlink -f "$(command -v dotnet)")" "$scratch/dotnet/dotnet.exe"
 display_args=()
-[ -n "${DISPLAY:-}" ] || display_args=(xvfb-run -a -s "-screen 0 1600x1000x24")
+[ -n "${DISPLAY:-}" ] || display_args=(xvfb-run -a -s "+xinerama -screen 0 1600x1000x24 -screen 1 1280x800x24")
 set +e
-env HOME="$scratch/home" XDG_DATA_HOME="$scratch/data" XDG_CONFIG_HOME="$scratch/config" SHALLOWSEA_SCRATCH=1 \
+env HOME="$scratch/home" XDG_DATA_HOME="$scratch/data" XDG_CONFIG_HOME="$scratch/config" SHALLOWSEA_SCRATCH=1 DOTNET_ROOT="$scratch/dotnet" \
   "${display_args[@]}" mono "$runner" "$out/tests/ShallowSea.Tests.dll" -noshadow -parallel none | tee "$scratch/result.txt"
 status=${PIPESTATUS[0]}
 set -e
