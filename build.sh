@@ -16,6 +16,11 @@ for dll in user32 kernel32 shcore dwmapi; do
 done
 rm -rf "$out/ShallowSeaWallpaper" && cp -r 001_Control/ShallowSeaWallpaper "$out/ShallowSeaWallpaper"
 
+# The offline installer with its payload beside it.
+dotnet build 002_ShallowSeaSetup/ShallowSeaSetup.csproj -c Release -o "$out/ShallowSeaSetup" $quiet
+rm -rf "$out/ShallowSeaSetup/ShallowSeaControl" "$out/ShallowSeaSetup/ShallowSeaWallpaper"
+cp -r "$panel" "$out/ShallowSeaWallpaper" "$out/ShallowSeaSetup/"
+
 # Stand-in Lively Wallpaper (stubs/lively): native launcher, Mono command line, settings service.
 lively="$out/stubs/Lively Wallpaper"
 dotnet build stubs/lively/LivelyStandIn.csproj -c Release -o "$lively" $quiet
@@ -26,6 +31,8 @@ gcc -O2 -o "$lively/Lively.exe" stubs/lively/Lively.c && cp "$lively/Lively.exe"
 
 dotnet build tests/ShallowSea.Tests/ShallowSea.Tests.csproj -c Release -o "$out/tests" $quiet
 cp "$panel"/lib*.so "$panel"/LivelyInputRuntime.* "$out/tests/"
+rm -rf "$out/tests/ShallowSeaControl" "$out/tests/ShallowSeaWallpaper"
+cp -r "$panel" "$out/ShallowSeaWallpaper" "$out/tests/"
 runner=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console" -path '*net472/xunit.console.exe' | sort | tail -n 1)
 scratch=$(mktemp -d)
 trap 'rm -rf "$scratch"' EXIT

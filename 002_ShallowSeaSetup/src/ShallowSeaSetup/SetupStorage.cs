@@ -51,7 +51,7 @@ static class SetupStorage {
         if (!String.IsNullOrEmpty(target)) text.AppendLine("控制面板：" + target);
         if (!String.IsNullOrEmpty(stage)) text.AppendLine("离线解压：" + stage);
         text.AppendLine("系统临时目录：" + Path.GetTempPath());
-        text.AppendLine("系统运行库所在盘：" + Path.GetPathRoot(Environment.SystemDirectory));
+        text.AppendLine("系统运行库所在盘：" + (String.IsNullOrEmpty(Environment.SystemDirectory) ? "" : Path.GetPathRoot(Environment.SystemDirectory)));
         HashSet<string> roots = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (string value in new[] { target, stage, Path.GetTempPath(), Environment.SystemDirectory }) {
             if (String.IsNullOrEmpty(value)) continue;
