@@ -8,6 +8,7 @@ root="$PWD"
 out="$root/build"
 panel="$out/ShallowSeaControl"
 quiet="-nologo -v q -clp:ErrorsOnly;NoSummary"
+rm -rf "$out"
 
 dotnet build 001_Control/ShallowSeaControl.csproj -c Release -o "$panel" $quiet
 dotnet build 003_Sources/LivelyInputRuntime.csproj -c Release -o "$panel" $quiet

@@ -15,7 +15,7 @@ mkdir -p "$HOME" "$XDG_DATA_HOME" "$XDG_CONFIG_HOME" "$trial/dotnet"
 # Lively at the per-user install path, the wallpaper package in its library.
 lively="$XDG_DATA_HOME/Programs/Lively Wallpaper"
 mkdir -p "$lively" "$XDG_DATA_HOME/Lively Wallpaper/Library/wallpapers"
-cp -r "build/stubs/Lively Wallpaper/." "$lively/"
+cp -r --remove-destination "build/stubs/Lively Wallpaper/." "$lively/"
 rm -rf "$XDG_DATA_HOME/Lively Wallpaper/Library/wallpapers/shallow-sea-weather-wallpaper"
 cp -r build/ShallowSeaWallpaper "$XDG_DATA_HOME/Lively Wallpaper/Library/wallpapers/shallow-sea-weather-wallpaper"
 # The panel runs LivelyInputRuntime with "$DOTNET_ROOT/dotnet.exe": the real runtime.
