@@ -134,7 +134,7 @@ namespace Microsoft.Web.WebView2.Core
             lock (gate)
             {
                 if (browser == null) return;
-                try { if (!browser.HasExited) browser.Kill(); } catch (InvalidOperationException) { }
+                try { if (!browser.HasExited) { browser.Kill(); browser.WaitForExit(5000); } } catch (InvalidOperationException) { }
                 browser = null;
             }
         }

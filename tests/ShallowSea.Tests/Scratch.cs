@@ -19,7 +19,11 @@ namespace ShallowSeaControl.Tests
                 throw new InvalidOperationException("Run the tests through build.sh test, which sets scratch folders.");
             foreach (string root in new[] { Config, Data })
             {
-                if (Directory.Exists(root)) Directory.Delete(root, true);
+                for (int attempt = 0; Directory.Exists(root); attempt++)
+                {
+                    try { Directory.Delete(root, true); }
+                    catch (IOException) { if (attempt == 20) throw; System.Threading.Thread.Sleep(100); }
+                }
                 Directory.CreateDirectory(root);
             }
             string folder = Path.Combine(Path.GetTempPath(), "shallowsea-test-" + Guid.NewGuid().ToString("N"));
