@@ -124,6 +124,7 @@ namespace Microsoft.Web.WebView2.Core
             }
             started.EnableRaisingEvents = true;
             started.Exited += delegate { exited(); };
+            AppDomain.CurrentDomain.ProcessExit += delegate { StopBrowser(); };
             browser = started;
             port = int.Parse(match.Groups[1].Value);
             return port;
