@@ -13,7 +13,7 @@ rm -rf "$out"
 dotnet build 001_Control/ShallowSeaControl.csproj -c Release -o "$panel" $quiet
 dotnet build 003_Sources/LivelyInputRuntime.csproj -c Release -o "$panel" $quiet
 for dll in user32 kernel32 shcore dwmapi; do
-  gcc -shared -fPIC -O2 -o "$panel/lib$dll.so" stubs/win32/win32.c
+  gcc -shared -fPIC -O2 -o "$panel/lib$dll.so" stubs/win32/win32.c -lX11 -lXRes
 done
 rm -rf "$out/ShallowSeaWallpaper" && cp -r 001_Control/ShallowSeaWallpaper "$out/ShallowSeaWallpaper"
 
