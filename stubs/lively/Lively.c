@@ -49,14 +49,22 @@ static int signal_others(int signal_number)
     return alive;
 }
 
+/* This program's folder and file name, from /proc/self/exe. */
+static char folder[PATH_MAX];
+static const char *own_name = "";
+
+static void locate_self(void)
+{
+    ssize_t length = readlink("/proc/self/exe", folder, sizeof folder - 1);
+    folder[length > 0 ? length : 0] = 0;
+    char *slash = strrchr(folder, '/');
+    if (slash) { *slash = 0; own_name = slash + 1; }
+}
+
 static int run_stand_in(int argc, char **argv)
 {
-    char self[PATH_MAX], program[PATH_MAX + 32];
-    ssize_t length = readlink("/proc/self/exe", self, sizeof self - 1);
-    if (length <= 0) { fprintf(stderr, "cannot locate Lively.exe\n"); return 1; }
-    self[length] = 0;
-    *strrchr(self, '/') = 0;
-    snprintf(program, sizeof program, "%s/LivelyStandIn.exe", self);
+    char program[PATH_MAX + 32];
+    snprintf(program, sizeof program, "%s/LivelyStandIn.exe", folder);
     char **args = calloc((size_t)argc + 2, sizeof *args);
     args[0] = "mono";
     args[1] = program;
@@ -74,25 +82,19 @@ static int run_stand_in(int argc, char **argv)
  * not yet reaped, is renamed so that it is never taken for a running Lively. */
 static void exec_sibling(const char *name, char **argv)
 {
-    char self[PATH_MAX], path[PATH_MAX + 32];
-    ssize_t length = readlink("/proc/self/exe", self, sizeof self - 1);
-    if (length <= 0) return;
-    self[length] = 0;
-    *strrchr(self, '/') = 0;
-    snprintf(path, sizeof path, "%s/%s", self, name);
+    char path[PATH_MAX + 32];
+    snprintf(path, sizeof path, "%s/%s", folder, name);
     execv(path, argv);
     perror(path);
 }
 
 int main(int argc, char **argv)
 {
+    locate_self();
     if (argc == 3 && strcmp(argv[1], "--showApp") == 0) {
         if (getenv("LIVELY_STAND_IN_READY") == NULL) {
             if (signal_others(0) > 0) return 0;        /* one instance, like the real host */
-            char self[PATH_MAX];
-            ssize_t length = readlink("/proc/self/exe", self, sizeof self - 1);
-            self[length > 0 ? length : 0] = 0;
-            if (strcmp(strrchr(self, '/') ? strrchr(self, '/') + 1 : self, "LivelyHost") != 0) { exec_sibling("LivelyHost", argv); return 1; }
+            if (strcmp(own_name, "LivelyHost") != 0) { exec_sibling("LivelyHost", argv); return 1; }
             int result = run_stand_in(argc, argv);
             if (result != 0) return result;
             setenv("LIVELY_STAND_IN_READY", "1", 1);

@@ -20,7 +20,6 @@ namespace Microsoft.Web.WebView2.Core
 {
     public enum CoreWebView2HostResourceAccessKind { Deny, Allow, DenyCors }
     public enum CoreWebView2CapturePreviewImageFormat { Png, Jpeg }
-    public enum CoreWebView2ProcessFailedKind { BrowserProcessExited }
 
     public class CoreWebView2EnvironmentOptions { }
 
@@ -55,15 +54,10 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2NewWindowRequestedEventArgs : EventArgs
     {
-        internal CoreWebView2NewWindowRequestedEventArgs(string uri) { Uri = uri; }
-        public string Uri { get; private set; }
         public bool Handled { get; set; }
     }
 
-    public class CoreWebView2ProcessFailedEventArgs : EventArgs
-    {
-        public CoreWebView2ProcessFailedKind ProcessFailedKind { get { return CoreWebView2ProcessFailedKind.BrowserProcessExited; } }
-    }
+    public class CoreWebView2ProcessFailedEventArgs : EventArgs { }
 
     public class CoreWebView2Environment
     {
@@ -157,7 +151,6 @@ namespace Microsoft.Web.WebView2.Core
         internal CoreWebView2(Action<Action> post) { this.post = post; Settings = new CoreWebView2Settings(); }
 
         public CoreWebView2Settings Settings { get; private set; }
-        public string Source { get; private set; }
 
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
@@ -204,7 +197,6 @@ namespace Microsoft.Web.WebView2.Core
 
         public void Navigate(string uri)
         {
-            Source = uri;
             Send("Page.navigate", new Dictionary<string, object> { { "url", uri } }).ContinueWith(task => {
                 if (task.IsFaulted || task.Result.ContainsKey("errorText"))
                     post(() => { if (NavigationCompleted != null) NavigationCompleted(this, new CoreWebView2NavigationCompletedEventArgs(false)); });
@@ -305,7 +297,7 @@ namespace Microsoft.Web.WebView2.Core
                     post(() => { if (NavigationCompleted != null) NavigationCompleted(this, new CoreWebView2NavigationCompletedEventArgs(true)); });
                     break;
                 case "Page.windowOpen":
-                    post(() => { if (NewWindowRequested != null) NewWindowRequested(this, new CoreWebView2NewWindowRequestedEventArgs((string)data["url"])); });
+                    post(() => { if (NewWindowRequested != null) NewWindowRequested(this, new CoreWebView2NewWindowRequestedEventArgs()); });
                     break;
                 case "Page.screencastFrame":
                     Send("Page.screencastFrameAck", new Dictionary<string, object> { { "sessionId", data["sessionId"] } });
