@@ -71,6 +71,29 @@ namespace ShallowSeaControl.Tests
             Assert.Equal(new[] { "minimize" }, actions);
         }
 
+        [Fact]
+        public void FishingScreenChoiceOutlivesHostRefreshesAndLicenceLineFollowsTheLease()
+        {
+            LivelyDisplay first = new LivelyDisplay { Index = 1, DeviceName = "Display 0", DisplayName = "显示器 1", IsPrimary = true, IsWallpaperActive = true, WallpaperStateKnown = true, CanTarget = true };
+            LivelyDisplay second = new LivelyDisplay { Index = 2, DeviceName = "Display 1", DisplayName = "显示器 2", IsWallpaperActive = true, WallpaperStateKnown = true, CanTarget = true };
+            surface.SendDisplays(new[] { first, second }, true);
+            Pump(() => Script("document.getElementById('fishingScreen').options.length") == "2", 10);
+            Script("document.getElementById('fishingScreen').value='1';document.getElementById('displays').innerHTML=''");
+            surface.SendLicenseState(new LicenseClient());
+            surface.SendDisplays(new[] { first, second }, true);
+            Pump(() => Script("document.getElementById('displays').children.length") == "2", 10);
+            Assert.Equal("\"1\"", Script("document.getElementById('fishingScreen').value"));
+            Assert.Equal("\"免费主题可用；玄岩珊瑚需登录账号。\"", Script("document.getElementById('licenseText').textContent"));
+
+            second.IsWallpaperActive = false;
+            surface.SendDisplays(new[] { first, second }, true);
+            Pump(() => Script("document.getElementById('fishingScreen').options.length") == "1", 10);
+            Assert.Equal("\"0\"", Script("document.getElementById('fishingScreen').value"));
+
+            Script("window.chrome.webview.__dispatch({source:'shallow-sea-host',version:1,type:'license',allowed:[true,true,true,true,false],allFeatures:false})");
+            Assert.Equal("\"已登录，可免费使用玄岩珊瑚。\"", Script("document.getElementById('licenseText').textContent"));
+        }
+
         private string Script(string script)
         {
             WebView2 view = (WebView2)typeof(WebPanelSurface).GetField("webView", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(surface);
