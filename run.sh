@@ -12,12 +12,15 @@ trial="${SHALLOWSEA_TRIAL:-/tmp/shallowsea-trial}"
 export HOME="$trial/home" XDG_DATA_HOME="$trial/data" XDG_CONFIG_HOME="$trial/config"
 mkdir -p "$HOME" "$XDG_DATA_HOME" "$XDG_CONFIG_HOME" "$trial/dotnet"
 
-# Lively at the per-user install path, the wallpaper package in its library.
+# Lively at the per-user install path, the wallpaper package in its library;
+# each is replaced only when the build differs, so a running Lively stays in place.
 lively="$XDG_DATA_HOME/Programs/Lively Wallpaper"
+wallpaper="$XDG_DATA_HOME/Lively Wallpaper/Library/wallpapers/shallow-sea-weather-wallpaper"
 mkdir -p "$lively" "$XDG_DATA_HOME/Lively Wallpaper/Library/wallpapers"
-cp -r --remove-destination "build/stubs/Lively Wallpaper/." "$lively/"
-rm -rf "$XDG_DATA_HOME/Lively Wallpaper/Library/wallpapers/shallow-sea-weather-wallpaper"
-cp -r build/ShallowSeaWallpaper "$XDG_DATA_HOME/Lively Wallpaper/Library/wallpapers/shallow-sea-weather-wallpaper"
+diff -rq "build/stubs/Lively Wallpaper" "$lively" >/dev/null 2>&1 || cp -r --remove-destination "build/stubs/Lively Wallpaper/." "$lively/"
+if ! diff -rq build/ShallowSeaWallpaper "$wallpaper" >/dev/null 2>&1; then
+  rm -rf "$wallpaper"; cp -r build/ShallowSeaWallpaper "$wallpaper"
+fi
 # The panel runs LivelyInputRuntime with "$DOTNET_ROOT/dotnet.exe": the real runtime.
 ln -sf "$(readlink -f "$(command -v dotnet)")" "$trial/dotnet/dotnet.exe"
 export DOTNET_ROOT="$trial/dotnet"
