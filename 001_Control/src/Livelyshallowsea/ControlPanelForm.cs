@@ -747,10 +747,11 @@ namespace ShallowSeaControl {
             StartWeatherInputGuard();
             ThreadPool.QueueUserWorkItem(delegate {
                 BridgeResult result;
-                lock (bridgeGate) {
+                try { lock (bridgeGate) {
                     if (closingForExit) { return; }
                     result = bridge.StartBackground();
-                }
+                } }
+                catch (Exception ex) { result = new BridgeResult(false, ex.Message); }
                 PostToUi(new MethodInvoker(delegate {
                     if (closingForExit) { return; }
                     if (!result.Success) {
@@ -920,7 +921,8 @@ namespace ShallowSeaControl {
                     if (closingForExit || request != Interlocked.CompareExchange(ref taskbarRequestVersion, 0, 0)) {
                         return;
                     }
-                    result = TaskbarTransparencyBridge.Apply(enabled);
+                    try { result = TaskbarTransparencyBridge.Apply(enabled); }
+                    catch (Exception ex) { result = new BridgeResult(false, ex.Message); }
                 }
                 PostToUi(new MethodInvoker(delegate {
                     if (request != taskbarRequestVersion) { return; }
@@ -1531,7 +1533,12 @@ namespace ShallowSeaControl {
                 if (!LivelyMouseInputBridge.TryReadMode(bridge, out mode) || mode == 1) {
                     return;
                 }
-                if (!bridge.IsWallpaperActiveOnPrimary()) {
+                try {
+                    if (!bridge.IsWallpaperActiveOnPrimary()) {
+                        return;
+                    }
+                }
+                catch {
                     return;
                 }
                 weatherInputRepairInProgress = true;
