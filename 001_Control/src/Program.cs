@@ -21,7 +21,7 @@ namespace ShallowSeaControl {
                 return 0;
             }
             if (args.Length == 1 && args[0] == "--shutdown") {
-                InstanceMessageResult shutdownResult = InstanceWindowMessenger.Send(32770u);
+                InstanceMessageResult shutdownResult = InstanceWindowMessenger.Send(ControlPanelForm.ExitMessage);
                 return shutdownResult != InstanceMessageResult.Failed ? 0 : 1;
             }
             if (args.Length > 0 && !(args.Length == 1 && args[0] == "--background")) return 2;
@@ -31,7 +31,7 @@ namespace ShallowSeaControl {
             using (new Mutex(true, @"Local\ShallowSeaControl.Instance", out ownsSingleInstance)) {
                 if (!ownsSingleInstance) {
                     if (backgroundLaunch) return 0;
-                    InstanceMessageResult result = InstanceWindowMessenger.Send(32769u);
+                    InstanceMessageResult result = InstanceWindowMessenger.Send(ControlPanelForm.ShowPanelMessage);
                     return result == InstanceMessageResult.Posted ? 0 : 1;
                 }
                 Application.Run(new TrayApplicationContext(backgroundLaunch));
