@@ -780,7 +780,7 @@ namespace ShallowSeaControl {
                 try { lock (bridgeGate) { result = bridge.StopBackground(); } }
                 catch (Exception ex) { result = new BridgeResult(false, ex.Message); }
                 BridgeResult taskbarResult;
-                try { lock (taskbarGate) { taskbarResult = TaskbarTransparencyBridge.Stop(); }; }
+                try { lock (taskbarGate) { taskbarResult = TaskbarTransparencyBridge.Stop(); } }
                 catch (Exception ex) { taskbarResult = new BridgeResult(false, ex.Message); }
                 bool success = result.Success && taskbarResult.Success;
                 string message = (result.Success ? "" : result.Message) + (taskbarResult.Success ? "" : " " + taskbarResult.Message);
@@ -794,7 +794,7 @@ namespace ShallowSeaControl {
         }
 
         private int ResizeEdgePixels() {
-            return ControlPanelDpi.Scale(new Size(10, 0), currentDpi).Width;
+            return ControlPanelDpi.Scale(new Size(ResizeEdgeLogicalPixels, 0), currentDpi).Width;
         }
 
         private void UpdateNativeResizeFallback() {
@@ -980,7 +980,7 @@ namespace ShallowSeaControl {
                 try {
                     updater = new OnlineUpdater(
                         new Uri("https://updates.example/shallow-sea/updates/latest.json"),
-                        "<RSAKeyValue><Modulus>yXnV7nDJhvbo7Vyc6gq49UzY8o+NdHEPnAoaCkOwwU+nQ096C8/eHlxpy6wuETH4zTVccAB06si3DThAhWt4WK21CRz4dGx/imYrnu4U1H2LYxvHHwCgRS8fEk8tGV/hCG1Hdqc3QnlSTS4l/sOEOIHzOhlcobRO2ZwqzI5l4UH1M+6zC7xxI/NueOJvAR8OorrYJDHQSZqwKQdWk4LWjs5LGsmygQgg8475QKQYZFdk4ZY1fD49A4EWDH/FUhoWz1InctRdVLcyJn+z5qKQ+k9xV2/+pjBJT81biq/6QqZ77jz7DPac9Q/Vr5xd0Oica7gCkR9mteGBJv5xRzUquFbTtElGwljy4Y8imw5hvNTssBe08FshrDCb6wk5BgxMviAFF11N/8zrBg5NfdF2v89JAdRIavaTDLJZSX0WDwfBHu4/G8cLhcjRbqusQw/nGHeHe/VODoVxfrYSn//aGLipW4vhegY0kJ92xCS3Dw9q78ulgoln0pSexYXhZUDZ</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
+                        UpdateChannel.PublicKeyXml);
                     available = updater.Check(installedVersion);
                 }
                 catch (Exception ex) { failure = ex; }
@@ -1033,7 +1033,7 @@ namespace ShallowSeaControl {
                 Exception failure = null;
                 try {
                     int reportedPercent = -1;
-                    string localMsi = updater.Download(available, delegate(long bytes, long total) {
+                    string installerPath = updater.Download(available, delegate(long bytes, long total) {
                         if (total <= 0) { return; }
                         int percent = (int)Math.Max(0, Math.Min(100, bytes * 100.0 / total));
                         if (percent <= reportedPercent) { return; }
@@ -1045,7 +1045,7 @@ namespace ShallowSeaControl {
                     PostToUi(new MethodInvoker(delegate {
                         SetUpdateStatusText("下载完成，正在启动安装程序…");
                     }));
-                    updater.LaunchInstaller(localMsi);
+                    updater.LaunchInstaller(installerPath);
                 }
                 catch (Exception ex) { failure = ex; }
                 PostToUi(new MethodInvoker(delegate {

@@ -869,7 +869,7 @@ namespace ShallowSeaControl
             if (!result.Success) return result;
             foreach (LivelyDisplay display in displays)
             {
-                if (display.IsPrimary || !display.IsWallpaperActive || (object)display == (object)right) continue;
+                if (display.IsPrimary || !display.IsWallpaperActive || display == right) continue;
                 BridgeResult cleared = SetReefExtension(display.Index, "off");
                 if (!cleared.Success) return cleared;
             }
