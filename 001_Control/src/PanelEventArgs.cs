@@ -1,9 +1,4 @@
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 using System;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace ShallowSeaControl
 {
@@ -58,10 +53,7 @@ namespace ShallowSeaControl
             DeviceName = deviceName;
         }
     }
-}
 
-namespace ShallowSeaControl
-{
     internal sealed class PanelSettingRequestEventArgs : EventArgs
     {
         internal string Field { get; private set; }

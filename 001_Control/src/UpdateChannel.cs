@@ -1,7 +1,3 @@
-using System.Security.Cryptography;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-
 namespace ShallowSeaControl
 {
     internal static class UpdateChannel
