@@ -390,10 +390,10 @@ namespace ShallowSeaControl
             int? screenX = null;
             int? screenY = null;
             string edge = null;
-            if (action == "dragStart" && packet.TryGetValue("screenX", out rawAction) &&
+            if (action == "dragStart" && packet.TryGetValue("screenX", out object xObject) &&
                 packet.TryGetValue("screenY", out object yObject))
             {
-                screenX = ScreenCoordinate(rawAction);
+                screenX = ScreenCoordinate(xObject);
                 screenY = ScreenCoordinate(yObject);
             }
             if (action == "resizeStart")
@@ -421,9 +421,9 @@ namespace ShallowSeaControl
                     if (!Numeric(rawNetLevel, out parsed) || parsed < 1d || parsed > 5d || parsed != Math.Floor(parsed)) return;
                     nominalNetLevel = (int)parsed;
                 }
-                if (packet.TryGetValue("cannonLevel", out rawNetLevel))
+                if (packet.TryGetValue("cannonLevel", out object rawCannonLevel))
                 {
-                    if (!Numeric(rawNetLevel, out parsed) || parsed < 1d || parsed > 5d || parsed != Math.Floor(parsed)) return;
+                    if (!Numeric(rawCannonLevel, out parsed) || parsed < 1d || parsed > 5d || parsed != Math.Floor(parsed)) return;
                     nominalCannonLevel = (int)parsed;
                 }
             }

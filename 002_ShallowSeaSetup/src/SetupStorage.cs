@@ -21,7 +21,7 @@ static class SetupStorage {
         return drive.AvailableFreeSpace;
     }
     internal static string Size(long bytes) {
-        if (bytes >= 1024L * 1048576L) return (bytes / 1073741824.0).ToString("0.00") + " GB";
+        if (bytes >= 1024L * MiB) return (bytes / 1073741824.0).ToString("0.00") + " GB";
         return Math.Ceiling(bytes / 1048576.0).ToString("0") + " MB";
     }
     internal static string Shortage(string purpose, string path, long required, long available) {
