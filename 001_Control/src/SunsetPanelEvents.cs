@@ -15,21 +15,21 @@ namespace ShallowSeaControl
         ToggleClickFeeding
     }
 
-sealed class SunsetActionEventArgs : EventArgs
-{
-    internal SunsetAction Action { get; private set; }
-    internal int ThemeId { get; private set; }
+    sealed class SunsetActionEventArgs : EventArgs
+    {
+        internal SunsetAction Action { get; private set; }
+        internal int ThemeId { get; private set; }
 
-    internal SunsetActionEventArgs(SunsetAction action, int themeId = -1) {
-        Action = action;
-        ThemeId = themeId;
+        internal SunsetActionEventArgs(SunsetAction action, int themeId = -1) {
+            Action = action;
+            ThemeId = themeId;
+        }
     }
-}
 
-sealed class WaveSettingsEventArgs : EventArgs
-{
-    internal bool ApplyMode { get; private set; }
+    sealed class WaveSettingsEventArgs : EventArgs
+    {
+        internal bool ApplyMode { get; private set; }
 
-    internal WaveSettingsEventArgs(bool applyMode) { ApplyMode = applyMode; }
-}
+        internal WaveSettingsEventArgs(bool applyMode) { ApplyMode = applyMode; }
+    }
 }
