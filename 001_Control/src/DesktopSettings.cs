@@ -245,7 +245,7 @@ namespace ShallowSeaControl
                 imported.WeatherCardVisible = ReadBoolean(properties, "showWeatherCard", imported.WeatherCardVisible);
                 imported.SeaWaveStrength = ReadNumber(properties, "seaWaveStrength", imported.SeaWaveStrength);
                 int weatherMode = (int)ReadNumber(properties, "weatherMode", 0);
-                imported.WaveMode = weatherMode >= 0 && weatherMode <= 8 ? weatherMode : -1;
+                imported.WaveMode = weatherMode == 0 || weatherMode == 1 || weatherMode == 5 ? weatherMode : -1;
                 imported.PreservedWeatherMode = imported.WaveMode == -1 ? weatherMode : -1;
                 imported.Normalize();
                 return imported;

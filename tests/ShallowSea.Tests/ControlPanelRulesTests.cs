@@ -194,6 +194,12 @@ namespace ShallowSeaControl.Tests
             Assert.Equal(13, settings.FishCount);
             Assert.Equal("三亚", settings.WeatherCityQuery);
             Assert.True(settings.TaskbarTransparencyEnabled);
+            string saved = Path.Combine(Scratch.Data, "Lively Wallpaper", "Library", "SaveData", "wpdata", "shallow-sea-weather-wallpaper", "1");
+            Directory.CreateDirectory(saved);
+            File.WriteAllText(Path.Combine(saved, "LivelyProperties.json"), "{\"weatherMode\":{\"value\":3}}");
+            settings = DesktopSettings.Load();
+            Assert.Equal(-1, settings.WaveMode);
+            Assert.Equal(3, settings.PreservedWeatherMode);
         }
 
         [Fact]
