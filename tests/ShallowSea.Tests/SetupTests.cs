@@ -14,9 +14,15 @@ namespace ShallowSeaControl.Tests
             string folder = Scratch.Reset();
             string target = Path.Combine(folder, "Apps", "ShallowSeaControl");
             List<int> steps = new List<int>();
+            string oldPanel = Path.Combine(target, "ShallowSeaControl.exe");
+            Directory.CreateDirectory(target);
+            File.WriteAllText(oldPanel, "#!/bin/sh\nhead -c 200000 /dev/zero\n");
+            Process.Start("chmod", "+x \"" + oldPanel + "\"").WaitForExit();
             try
             {
-                Assert.Equal(0, OfflineSetupBootstrap.Run(new string[0], delegate(int percent, string text) { steps.Add(percent); }, target + "/"));
+                var install = System.Threading.Tasks.Task.Run(() => OfflineSetupBootstrap.Run(new string[0], delegate(int percent, string text) { steps.Add(percent); }, target + "/"));
+                Assert.True(install.Wait(60000));
+                Assert.Equal(0, install.Result);
                 Assert.True(File.Exists(Path.Combine(target, "ShallowSeaControl.exe")));
                 Assert.True(File.Exists(Path.Combine(folder, "Apps", "ShallowSeaWallpaper", "index.html")));
                 string library = Path.Combine(Scratch.Data, "Lively Wallpaper", "Library", "wallpapers", "shallow-sea-weather-wallpaper");
